@@ -18,7 +18,9 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }
 
@@ -188,7 +190,7 @@ namespace TorvaRo
             {
                 ForeColor = Color.FromArgb(165, 165, 172),
             });
-            bar.Items.Add(new ToolStripStatusLabel { Spring = true });
+            bar.Items.Add(_urlLabel);
 
             _clock.ForeColor = Color.FromArgb(95, 95, 108);
             _clock.Font = new Font("Segoe UI", 9.5f);
