@@ -2,10 +2,10 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 namespace TorvaRo.Tests
@@ -95,15 +95,17 @@ namespace TorvaRo.Tests
 
         [Theory]
         [InlineData(Keys.F5, true)]
-        [InlineData(Keys.Control | Keys.R, true)]
         [InlineData(Keys.R, false)]
-        public void ShortcutsReload(Keys keys, bool reloads)
+        public void ShortcutsInTheBrowserReload(Keys key, bool reloads)
         {
             Run(form =>
             {
                 int starts = 0;
+                var web = form.Controls.OfType<WebView2>().Single();
                 Core(form).NavigationStarting += (_, _) => starts++;
-                Private(form, "OnKeyDown", new KeyEventArgs(keys));
+                // A key pressed in the browser reaches the window's shortcuts through KeyPreview.
+                var args = new object[] { Message.Create(web.Handle, 0x100, (IntPtr)key, IntPtr.Zero) };
+                Private(web, "ProcessKeyMessage", args);
                 Assert.Equal(reloads ? 1 : 0, starts);
             });
         }

@@ -16,7 +16,8 @@ namespace TorvaRo.Tests
 {
     /// <summary>
     /// Runs the program on a UI thread of its own. Every message box is answered with Cancel and
-    /// its text kept; the body runs once the main window is up, and the window is closed after.
+    /// its text kept (read from Mono's MessageBoxForm); the body runs once the main window has
+    /// been shown, and the window is closed after.
     /// Each test starts from an empty data folder and Downloads folder (HOME is a scratch folder).
     /// </summary>
     public abstract class Ui
@@ -55,7 +56,8 @@ namespace TorvaRo.Tests
                 answer.Tick += (_, _) =>
                 {
                     foreach (var box in Application.OpenForms.Cast<Form>()
-                        .Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToList())
+                        .Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible && !f.InvokeRequired)
+                        .ToList())
                     {
                         boxes.Add((string)Private(box, "msgbox_text")!);
                         box.Close();
@@ -66,7 +68,8 @@ namespace TorvaRo.Tests
                     var open = Application.OpenForms.Cast<Form>()
                         .Where(f => f.Visible && !f.InvokeRequired).ToList();
                     var form = open.OfType<MainForm>().FirstOrDefault();
-                    if (form is null || !(bool)typeof(Form).GetField("shown_raised", Hidden).GetValue(form) || open.Count > 1)
+                    if (form is null || open.Count > 1 ||
+                        !(bool)typeof(Form).GetField("shown_raised", Hidden).GetValue(form))
                     {
                         return;
                     }
