@@ -49,14 +49,12 @@ namespace Microsoft.Web.WebView2.Core
     {
         Default,
         Allow,
-        Deny,
     }
 
     public enum CoreWebView2ProcessFailedKind
     {
         BrowserProcessExited,
         RenderProcessExited,
-        RenderProcessUnresponsive,
     }
 
     public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs
