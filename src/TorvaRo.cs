@@ -337,7 +337,7 @@ namespace TorvaRo
                                 try
                                 {
                                     var reauth = _web.CoreWebView2;
-                                    if (reauth is not null)
+                                    if (reauth is not null && !_reloadBusy)
                                     {
                                         _ = ReloadIfSafeAsync(reauth, "رجوع الشبكة");
                                     }
@@ -425,7 +425,18 @@ namespace TorvaRo
         /// (الحركة من صحفة للصحفة أو الرجوع)</summary>
         private async Task ReloadIfSafeAsync(CoreWebView2 core, string reason)
         {
-            string? blockedBy = await _guard!.ShouldSkipAsync();
+            // Set across the probe as well, so a tick, a window activation or the network's return
+            // that arrive while it is awaited don't both go on to reload.
+            _reloadBusy = true;
+            string? blockedBy;
+            try
+            {
+                blockedBy = await _guard!.ShouldSkipAsync();
+            }
+            finally
+            {
+                _reloadBusy = false;
+            }
             if (blockedBy is not null)
             {
                 // ما بنعيد الفحص كل 30 ثانية، نأجل للفترة الجاية
@@ -611,9 +622,10 @@ namespace TorvaRo
             try
             {
                 bool maximized = WindowState == FormWindowState.Maximized;
-                // RestoreBounds holds the normal size while maximized. Saving it means the next
-                // restore gets a real window size rather than the full-screen one.
-                var rect = maximized ? RestoreBounds : Bounds;
+                // RestoreBounds holds the normal size while maximized or minimized. Saving it means
+                // the next restore gets a real window size rather than the full-screen or minimized
+                // one.
+                var rect = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
                 Directory.CreateDirectory(Path.GetDirectoryName(StatePath)!);
                 File.WriteAllText(StatePath, JsonSerializer.Serialize(new SavedWindow
                 {
@@ -806,8 +818,8 @@ namespace TorvaRo
         public static string Unwrap(string quoted)
         {
             using var doc = JsonDocument.Parse(quoted);
-            // A JSON null result becomes an empty object here.
-            return doc.RootElement.GetString() ?? "{}";
+            // A JSON null result holds no page state, so it fails like any other unreadable one.
+            return doc.RootElement.GetString() ?? throw new JsonException("null result");
         }
     }
 }

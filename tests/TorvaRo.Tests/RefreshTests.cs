@@ -26,6 +26,7 @@ namespace TorvaRo.Tests
         [InlineData("modal", "في نافذة مفتوحة")]
         [InlineData("click", "آخر نشاط (click)")]
         [InlineData("load", "الصفحة لسّا بتحمّل")]
+        [InlineData("null", "تعذّر قراءة حالة الصفحة")]
         public void BusyPagePostponesTheRefresh(string action, string reason)
         {
             Assert.False(Refresh("{}", action, due: true, onFocus: false));
@@ -71,6 +72,8 @@ namespace TorvaRo.Tests
                     case "modal": core.SetModalOpen(true); break;
                     case "click": core.UserEvent("click"); break;
                     case "load": core.Navigate("https://accounting-portal.example/reports"); break;
+                    // A page's own script can leave the probe with no result, which comes back as null.
+                    case "null": core.ExecuteScriptAsync("JSON.stringify = function(){};"); break;
                 }
                 core.NavigationStarting += (_, _) => starts++;
                 if (due)
