@@ -336,10 +336,10 @@ namespace TorvaRo
                             {
                                 try
                                 {
-                                    var reauth = _web.CoreWebView2;
-                                    if (reauth is not null && !_reloadBusy)
+                                    var current = _web.CoreWebView2;
+                                    if (current is not null && !_reloadBusy)
                                     {
-                                        _ = ReloadIfSafeAsync(reauth, "رجوع الشبكة");
+                                        _ = ReloadIfSafeAsync(current, "رجوع الشبكة");
                                     }
                                 }
                                 catch
