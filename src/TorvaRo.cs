@@ -781,7 +781,7 @@ namespace TorvaRo
                 // ExecuteScriptAsync returns the script's result JSON-encoded. The probe returns a
                 // string from JSON.stringify, so the raw result is a quoted JSON string literal
                 // and has to be parsed twice: once here to unquote it, then into the object below.
-                result = JsonSerializerWrapper.Unwrap(result);
+                result = ScriptResult.Unwrap(result);
             }
             catch
             {
@@ -813,7 +813,7 @@ namespace TorvaRo
         }
     }
 
-    internal static class JsonSerializerWrapper
+    internal static class ScriptResult
     {
         public static string Unwrap(string quoted)
         {
