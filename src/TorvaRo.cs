@@ -492,9 +492,7 @@ namespace TorvaRo
                     Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     "Downloads");
                 Directory.CreateDirectory(folder);
-                // Unique already returns a full path. Path.Combine returns its second argument
-                // unchanged when that argument is rooted, so the result is that path.
-                e.ResultFilePath = Path.Combine(folder, Unique(folder, name));
+                e.ResultFilePath = Unique(folder, name);
             }
             catch (Exception ex)
             {
