@@ -591,8 +591,8 @@ namespace TorvaRo
                 }
                 // لازم النافذة تطلع على شاشة موجودة. عند تبديل شاشتين مثلاً
                 // ممكن الإحداثيات المحفوظة تصير خارج المساحة الظاهرة فنرجعها
-                saved.W = Math.Max(saved.W, this.MinimumSize.Width);
-                saved.H = Math.Max(saved.H, this.MinimumSize.Height);
+                saved.W = Math.Max(saved.W, MinimumSize.Width);
+                saved.H = Math.Max(saved.H, MinimumSize.Height);
                 var screen = Screen.FromRectangle(new Rectangle(saved.X, saved.Y, saved.W, saved.H))
                     .WorkingArea;
                 // The clamp keeps the whole window inside the chosen screen's working area. With
