@@ -10,7 +10,7 @@ using Xunit;
 
 namespace TorvaRo.Tests
 {
-    /// <summary>One test for each job in shared/jobs.md, through MainForm as Program.Main starts it.</summary>
+    /// <summary>One test for each job of the program, through MainForm as Program.Main starts it.</summary>
     public class JobTests : Ui
     {
         private const string Home = "https://www.accounting-portal.example/admin/login";
